@@ -14,7 +14,7 @@ namespace quaritor.Neptune.Pipeline
     {
         /// <summary>IMPORTANT :Extract as IContext, as some context might not need Items/Batch prop and therefore not applicable to IEnumerable</summary>
         public static List<TContext> CreateBatches<TContext>(IContext baseObj, int batchSize)
-        => CreateBatches(typeof(TContext), baseObj, batchSize).Cast<TContext>().ToList();
+        => CreateBatches(typeof(TContext), baseObj, batchSize)?.Cast<TContext>().ToList();
 
         /// <summary>
         /// Returns null when no array, List or ICollection property has items, so callers must
