@@ -4,7 +4,6 @@ namespace quaritor.Neptune.Pipeline.Tests
     using System.Collections.Generic;
     using System.Linq;
     using System.Threading.Tasks;
-    using quaritor.Neptune;
     using quaritor.Tech.Unity;
     using Xunit;
 
