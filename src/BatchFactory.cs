@@ -96,7 +96,9 @@ namespace quaritor.Neptune.Pipeline
                  (prop.PropertyType.IsGenericType && prop.PropertyType.GetGenericTypeDefinition() == typeof(List<>)) ||
                  (prop.PropertyType.IsGenericType && prop.PropertyType.GetGenericTypeDefinition() == typeof(ICollection<>)) ||
                  (prop.PropertyType.IsGenericType && prop.PropertyType.GetGenericTypeDefinition() == typeof(IEnumerable<>))
-                 || (typeof(IDictionary).IsAssignableFrom(prop.PropertyType))
+                 || (typeof(IDictionary).IsAssignableFrom(prop.PropertyType) && prop.PropertyType != typeof(PropData))
+                 || (typeof(IList).IsAssignableFrom(prop.PropertyType) && prop.PropertyType.GetConstructor(Type.EmptyTypes) != null)
+                 || (prop.PropertyType.IsGenericType && prop.PropertyType.IsAssignableFrom(typeof(List<>).MakeGenericType(prop.PropertyType.GetGenericArguments()[0])))
                  ;
                 return isList;
             }
@@ -147,7 +149,7 @@ namespace quaritor.Neptune.Pipeline
                 if (propertyType.IsArray)
                 {
                     Array originalArray = (Array)originalCollection;
-                    int batchStartIndex = (int)(batchIndex * batchSize);
+                    int batchStartIndex = (int)Math.Min(batchIndex * batchSize, originalArray.Length);
                     // This holds the slice length, not an end index; example: length 25, batch 2,
                     // size 10 gives start 20 and length 5.
                     int batchEndIndex = (int)Math.Min(batchSize, originalArray.Length - batchStartIndex);
@@ -200,7 +202,7 @@ namespace quaritor.Neptune.Pipeline
 
 
                 // Handle other IEnumerable types
-                if (propertyType.IsGenericType && typeof(IEnumerable<>).IsAssignableFrom(propertyType.GetGenericTypeDefinition()))
+                if (propertyType.IsGenericType && typeof(IEnumerable<>).MakeGenericType(propertyType.GetGenericArguments()[0]).IsAssignableFrom(propertyType))
                 {
                     Type itemType = propertyType.GetGenericArguments()[0];
                     Type listType = typeof(List<>).MakeGenericType(itemType);
@@ -276,18 +278,19 @@ namespace quaritor.Neptune.Pipeline
         }
         // Helper to determine if a property type is primitive or special
         private static bool IsPrimitive(PropertyInfo prop)
-            => prop.PropertyType.IsPrimitive || prop.PropertyType == typeof(string) || prop.PropertyType == typeof(Decimal);
+            => prop.PropertyType.IsPrimitive || prop.PropertyType == typeof(string) || prop.PropertyType == typeof(Decimal) || prop.PropertyType == typeof(PropData);
 
         /// <summary>
-        /// Strings are skipped, so only real collections are reset; interface-typed properties
-        /// cannot be instantiated here and will throw.
+        /// Strings, PropData and [BatchIgnore] properties are skipped, so only batched collections
+        /// are reset; interface-typed properties are set to null, so Merge takes in the first
+        /// batch's collection.
         /// </summary>
         private static void ClearIEnumerableProperties(IContext context)
         {
             PropertyInfo[] properties = context.GetType().GetProperties();
             foreach (PropertyInfo prop in properties)
             {
-                if (IsPrimitive(prop))
+                if (IsPrimitive(prop) || Attribute.IsDefined(prop, typeof(BatchIgnoreAttribute)))
                 {
                     continue;
                 }
@@ -300,13 +303,13 @@ namespace quaritor.Neptune.Pipeline
                     }
                     else
                     {
-                        prop.SetValue(context, Activator.CreateInstance(prop.PropertyType), null);
+                        prop.SetValue(context, prop.PropertyType.IsInterface ? null : Activator.CreateInstance(prop.PropertyType), null);
                     }
                 }
             }
         }
         private static bool IsIEnumerable(PropertyInfo prop)
-            => typeof(IEnumerable).IsAssignableFrom(prop.PropertyType) && prop.PropertyType != typeof(string);
+            => typeof(IEnumerable).IsAssignableFrom(prop.PropertyType) && prop.PropertyType != typeof(string) && prop.PropertyType != typeof(PropData);
 
         private static void MergeIEnumerableProperties(IContext baseContext, IContext batch)
         {
