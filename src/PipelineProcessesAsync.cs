@@ -132,8 +132,8 @@ namespace quaritor.Neptune.Pipeline
                 taskQueueData.Enqueue((contexts[i], pipeContexts[i]));
             }
 
-            // Behaviours that fail with TerminateOnException set cancel this source, but the token
-            // is never passed to the running batches.
+            // Behaviours that fail with TerminateOnException set cancel this source, and every batch
+            // checks its token before each behaviour.
             CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
 
             // A new batch starts only after a slot is free, so this loop can finish while up to
@@ -197,6 +197,7 @@ namespace quaritor.Neptune.Pipeline
                     // behaviour that is running.
                     pipeContext.CurrentBehaviourType = behaviour.GetType();
                     pipeContext.PipelineId = pipeline.Id;
+                    cancellationTokenSource.Token.ThrowIfCancellationRequested();
 
                     await Execute(methodExecutionAttribute,
                             pipeline,
@@ -205,8 +206,8 @@ namespace quaritor.Neptune.Pipeline
                             batchContext)
                         .ConfigureAwait(false);
                     // If TerminateOnMessageError is set, the first message flagged as an error
-                    // stops this batch's remaining behaviours; the catch below logs it and does
-                    // not rethrow.
+                    // stops this batch's remaining behaviours; the catch below records and logs it
+                    // and does not rethrow.
                     TerminateOnBehaviourError(pipeContext.Messages,
                         pipeline.TerminateOnMessageError);
 
@@ -225,6 +226,8 @@ namespace quaritor.Neptune.Pipeline
             {
                 string errorString = "NeptunePipeline: Critical Error in " + pipeline.GetType().Name + ": " + ex.Message + "\n------------- Stack Trace Below -------------";
 
+                taskData.pipeContext.AddMessage(ex.Message,
+                    -1);
                 Logger.LogError(errorString);
                 Logger.LogException(ex);
                 if (pipeline.TerminateOnException)

@@ -36,7 +36,7 @@ namespace quaritor.Neptune.Pipeline.Tests
         {
             await Task.Yield();
             Log.Enqueue("do:" + string.Join(",", context.Numbers));
-            pipe.AddMessage("batch " + string.Join(",", context.Numbers));
+            pipe.AddMessage(context.PropData.Get<string>() + " " + string.Join(",", context.Numbers));
         }
     }
 
@@ -57,6 +57,12 @@ namespace quaritor.Neptune.Pipeline.Tests
     {
         [X]
         public void Run(IContext context, PipeContext pipe) => pipe.AddError(7, "bad");
+    }
+
+    public class FailsOnFirstItem : IBehaviour
+    {
+        [X]
+        public void Run(NumbersContext context, PipeContext pipe) { if (context.Numbers.Contains(1)) throw new InvalidOperationException("boom"); }
     }
 
     public class CountsRuns : IBehaviour
@@ -89,7 +95,7 @@ namespace quaritor.Neptune.Pipeline.Tests
             Assert.Equal(6, log.Count);
             Assert.Equal(new[] { 10, 20, 30, 40, 50 }, post.Seen);
             Assert.Equal(new[] { 10, 20, 30, 40, 50 }, response.ContextAs<NumbersContext>().Numbers);
-            Assert.Equal(new[] { "pre", "batch 10,20", "batch 30,40", "batch 50", "post" }, response.Messages.Select(m => m.Description));
+            Assert.Equal(new[] { "pre", "tag 10,20", "tag 30,40", "tag 50", "post" }, response.Messages.Select(m => m.Description));
             Assert.All(response.Messages, m => Assert.Equal(pipeline.Id, m.PipelineId));
             Assert.Equal("tag", response.PropData.Get<string>());
         }
@@ -106,6 +112,20 @@ namespace quaritor.Neptune.Pipeline.Tests
 
             Assert.Equal(laterRuns, later.Contexts.Count);
             Assert.Equal(7, Assert.Single(response.ErrorMessages).Code);
+        }
+
+        [Theory]
+        [InlineData(false, 2, 1)]
+        [InlineData(true, 0, 3)]
+        public async Task BatchExceptionBecomesAMessageAndTerminateOnExceptionStopsTheOtherBatches(bool terminate, int laterRuns, int failureMessages)
+        {
+            CountsRuns later = new CountsRuns();
+            NeptunePipeline pipeline = new NeptunePipeline(new FailsOnFirstItem(), later) { BatchSize = 1, TerminateOnException = terminate };
+
+            PipelineResponse response = await Process(pipeline, new NumbersContext { Numbers = new List<int> { 1, 2, 3 } });
+
+            Assert.Equal(laterRuns, later.Contexts.Count);
+            Assert.Equal(failureMessages, response.Messages.Count(m => m.Code == -1));
         }
 
         [Fact]
