@@ -58,7 +58,7 @@ namespace quaritor.Neptune.Pipeline
                 }
                 catch (Exception e)
                 {
-                    throw new System.Exception($"Requires a empty default constructor {contextType}()", e);
+                    throw new Exception($"Requires a empty default constructor {contextType}()", e);
                 }
 
                 //Then need to populate the feedData with all fields
@@ -149,12 +149,11 @@ namespace quaritor.Neptune.Pipeline
                 if (propertyType.IsArray)
                 {
                     Array originalArray = (Array)originalCollection;
-                    int batchStartIndex = (int)Math.Min(batchIndex * batchSize, originalArray.Length);
-                    // This holds the slice length, not an end index; example: length 25, batch 2,
-                    // size 10 gives start 20 and length 5.
-                    int batchEndIndex = (int)Math.Min(batchSize, originalArray.Length - batchStartIndex);
-                    Array batchArray = Array.CreateInstance(propertyType.GetElementType(), batchEndIndex);
-                    Array.Copy(originalArray, batchStartIndex, batchArray, 0, batchEndIndex);
+                    int batchStartIndex = Math.Min(batchIndex * batchSize, originalArray.Length);
+                    // Example: length 25, batch 2, size 10 gives start 20 and length 5.
+                    int batchLength = Math.Min(batchSize, originalArray.Length - batchStartIndex);
+                    Array batchArray = Array.CreateInstance(propertyType.GetElementType(), batchLength);
+                    Array.Copy(originalArray, batchStartIndex, batchArray, 0, batchLength);
                     return batchArray;
                 }
 
@@ -163,15 +162,15 @@ namespace quaritor.Neptune.Pipeline
                 {
                     IDictionary originalDictionary = (IDictionary)originalCollection;
                     int index = 0;
-                    int batchStartIndex = (int)(batchIndex * batchSize);
-                    int batchEndIndex = (int)Math.Min(batchSize, originalDictionary.Count - batchStartIndex);
+                    int batchStartIndex = batchIndex * batchSize;
+                    int batchLength = Math.Min(batchSize, originalDictionary.Count - batchStartIndex);
                     // The dictionary type needs a parameterless constructor; entries are taken in
                     // the dictionary's enumeration order.
                     IDictionary batchDictionary = (IDictionary)Activator.CreateInstance(propertyType);
 
                     foreach (DictionaryEntry entry in originalDictionary)
                     {
-                        if (index >= batchStartIndex && index < batchStartIndex + batchEndIndex)
+                        if (index >= batchStartIndex && index < batchStartIndex + batchLength)
                         {
                             batchDictionary.Add(entry.Key, entry.Value);
                         }
@@ -186,13 +185,13 @@ namespace quaritor.Neptune.Pipeline
                 if (typeof(IList).IsAssignableFrom(propertyType))
                 {
                     IList originalList = (IList)originalCollection;
-                    int batchStartIndex = (int)(batchIndex * batchSize);
-                    int batchEndIndex = (int)Math.Min(batchSize, originalList.Count - batchStartIndex);
+                    int batchStartIndex = batchIndex * batchSize;
+                    int batchLength = Math.Min(batchSize, originalList.Count - batchStartIndex);
                     // Shorter lists can produce a negative slice length, which gives an empty
                     // batch.
                     IList batchList = (IList)Activator.CreateInstance(propertyType);
 
-                    for (int i = batchStartIndex; i < batchStartIndex + batchEndIndex; i++)
+                    for (int i = batchStartIndex; i < batchStartIndex + batchLength; i++)
                     {
                         batchList.Add(originalList[i]);
                     }
@@ -208,9 +207,8 @@ namespace quaritor.Neptune.Pipeline
                     Type listType = typeof(List<>).MakeGenericType(itemType);
                     IList batchList = (IList)Activator.CreateInstance(listType);
                     IEnumerable enumerable = (IEnumerable)originalCollection;
-                    int batchStartIndex = (int)(batchIndex * batchSize);
-                    // Unlike the branches above, this is an exclusive end index.
-                    int batchEndIndex = (int)(batchStartIndex + batchSize);
+                    int batchStartIndex = batchIndex * batchSize;
+                    int batchEndIndex = batchStartIndex + batchSize;
                     int index = 0;
                     foreach (object item in enumerable)
                     {
@@ -370,7 +368,7 @@ namespace quaritor.Neptune.Pipeline
         {
             // The type comes from whichever value is not null, so a missing side is replaced by a
             // new empty instance.
-            Type type = baseValue?.GetType() ?? batchValue?.GetType() ?? null;
+            Type type = baseValue?.GetType() ?? batchValue?.GetType();
             if (type == null)
             {
                 throw new InvalidOperationException("Cannot merge collections as the type are unknown. Both base and batch values are null.");

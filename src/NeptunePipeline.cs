@@ -8,7 +8,7 @@ namespace quaritor.Neptune.Pipeline
     {
         public string Id { get; set; }
         public List<IBehaviour> Behaviours { get; set; }
-        public System.Action<NeptunePipelineEvent> OnEvent { get; set; }
+        public Action<NeptunePipelineEvent> OnEvent { get; set; }
         /// <summary>
         /// Defaults mean no batching: a BatchSize of int.MaxValue gives one batch for any
         /// collection.
