@@ -59,13 +59,8 @@ namespace quaritor.Neptune.Pipeline
             // The cache stores whatever the factory returns, so a null for a missing method is
             // cached and returned again later.
             return _methodCache.GetOrAdd((classType, methodName, null),
-                key =>
-                {
-                    MethodInfo methodInfo =
-                        key.ClassType.GetMethod(key.MethodName,
-                            BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
-                    return methodInfo;
-                });
+                key => key.ClassType.GetMethod(key.MethodName,
+                    BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic));
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 
@@ -32,10 +31,6 @@ namespace quaritor.Neptune.Pipeline
                 throw new InvalidOperationException(
                     $"ExecuteMethod not found processing for type '{targetType.FullName}'.");
             }
-
-            Type[] paramTypes = executeMethod.GetParameters().Select(p => p.ParameterType)
-                                             .ToArray();
-            Type[] genericTypes = executeMethod.GetGenericArguments();
 
             Type returnType = executeMethod.ReturnType;
             // A method returning Task is awaited, and a Task<T> result is read through reflection.

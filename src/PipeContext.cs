@@ -18,7 +18,7 @@ namespace quaritor.Neptune.Pipeline
             // Type holds the full type name; ToReportString later keeps only the last segment.
             Message msg = new Message { Description = text, Code = code, Type = CurrentBehaviourType?.FullName ?? string.Empty, PipelineId = PipelineId };
             this.Messages.Add(msg);
-            Logger.Info(msg.ToReportString() ?? string.Empty);
+            Logger.Info(msg.ToReportString());
             return msg;
         }
 

@@ -284,14 +284,12 @@ namespace quaritor.Neptune.Pipeline
         private static List<MethodInfo> GetMethodWithoutPreOrPostBehaviour(
             List<MethodInfo> methods)
         {
-            List<MethodInfo> behaviours = methods.Where(method =>
-                                                     !HasAttribute(method,
-                                                         typeof(PreBatchBehaviourAttribute)))
-                                                 .Where(method => !HasAttribute(method,
-                                                     typeof(PostBatchBehaviourAttribute)))
-                                                 .ToList();
-
-            return behaviours;
+            return methods.Where(method =>
+                              !HasAttribute(method,
+                                  typeof(PreBatchBehaviourAttribute)))
+                          .Where(method => !HasAttribute(method,
+                              typeof(PostBatchBehaviourAttribute)))
+                          .ToList();
         }
 
         private static bool HasAttribute(MethodInfo method,
