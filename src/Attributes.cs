@@ -3,8 +3,8 @@ namespace quaritor.Neptune.Pipeline
     using System;
 
     /// <summary>
-    /// Marker attributes with no logic here; they are presumably read elsewhere to order behaviours
-    /// around batching.
+    /// Mark a behaviour method that runs on the whole context before batching, or on the merged
+    /// context after it; PipelineProcessesAsync keeps such methods out of the batched phase.
     /// </summary>
     public class PreBatchBehaviourAttribute : Attribute { }
     public class PostBatchBehaviourAttribute : Attribute { }

@@ -3,7 +3,8 @@ namespace quaritor.Neptune.Pipeline
     using System;
 
     /// <summary>
-    /// Marker attribute with no members; any use of it is outside these files.
+    /// Marks a behaviour's second method, which PipelineProcessesAsync runs after the method that
+    /// carries the execution attribute.
     /// </summary>
     public class BehaviourDoAttribute : Attribute { }
 }
